@@ -61,7 +61,8 @@ namespace Unity.Netcode
         public void AddNetworkPrefab(GameObject prefab)
         {
             if (!prefab.GetComponent<NetworkObject>()) throw new Exception(prefab.name + " has no NetworkObject");
-            if (!Prefabs.Contains(prefab)) Prefabs.Add(prefab);
+            if (Prefabs.Contains(prefab)) throw new Exception(prefab.name + " is already registered");
+            Prefabs.Add(prefab);
         }
     }
 
