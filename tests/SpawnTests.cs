@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection.Emit;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -47,5 +49,13 @@ public class SpawnTests
             total += items.Count;
         }
         Assert.InRange(swapped / (double)total, .025, .06);
+    }
+
+    [Fact]
+    public void SubLevelHookLeavesAnUnknownLayoutUnchanged()
+    {
+        var body = new List<CodeInstruction> { new(OpCodes.Ldc_I4_0), new(OpCodes.Ret) };
+        var result = (IEnumerable<CodeInstruction>)AccessTools.Method(typeof(Lower), "Expand").Invoke(null, new object[] { body });
+        Assert.Equal(body, result);
     }
 }
