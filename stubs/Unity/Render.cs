@@ -213,9 +213,8 @@ namespace UnityEngine
 
     public static class Graphics
     {
-        /// The buffers executed so far.
-        public static int executed { get; private set; }
-        public static void ExecuteCommandBuffer(Rendering.CommandBuffer buffer) { executed++; buffer.commands.Clear(); }
+        /// Runs the buffer's commands at once; the stand-in has nothing to draw them on.
+        public static void ExecuteCommandBuffer(Rendering.CommandBuffer buffer) => buffer.commands.Clear();
     }
 }
 
