@@ -316,7 +316,13 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Debug.LogError(b.GetType().Name + "." + method + ": " + e.InnerException); }
         }
 
-        static int Order(MonoBehaviour b) => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+        static readonly Dictionary<Type, int> orders = new();
+        static int Order(MonoBehaviour b)
+        {
+            var type = b.GetType();
+            if (!orders.TryGetValue(type, out int order)) orders[type] = order = type.GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+            return order;
+        }
 
         /// Advances the clock by dt and runs one frame.
         public static void Step(float dt = 1 / 60f)
