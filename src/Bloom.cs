@@ -614,7 +614,7 @@ namespace VolatileScrap
                 // The Max keeps each puff from sinking far below −1.14 relative to the origin.
                 Vector3 c2 = exitForward * centreline + exitRight * sideways + up * Mathf.Max(rise, -1.14f + height * 0.4f);
                 float spin = s.turn * (1.5f + 1.6f * p) + 0.25f * Mathf.Sin(p * 8f + s.d * 6f);
-                Color tint = fire ? new Color(0.71f, 0.7f, 0.69f) : new Color(1.18f, 0.95f, 0.72f);
+                Color tint = fire ? new Color(1.18f, 0.95f, 0.72f) : new Color(0.71f, 0.7f, 0.69f);
                 Add(c2, 8 + s.tile, width, height, spin, tint * (0.7f + 0.48f * s.c), intensity * fade * (fire ? 0.53f : 0.74f));
             }
             plumeCount = count;

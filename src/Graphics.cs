@@ -305,7 +305,7 @@ internal sealed class BlastSound : MonoBehaviour
     {
         var player = Listener(); if (!player) return;
         Vector3 ear = Ear(player);
-        var sound = Route(k, at, inside, exits, ear, player.isInsideFactory);
+        var sound = Route(k, at, inside, exits ?? None, ear, player.isInsideFactory);
         // Shake is applied only here, once per blast; LateUpdate never shakes.
         if (sound.Shake.HasValue && HUDManager.Instance) HUDManager.Instance.ShakeCamera(sound.Shake.Value);
         if (sound.Volume <= 0) return;

@@ -36,11 +36,20 @@ public class BlastTests
         Play.Place(s.Player, new Vector3(0, Session.Below, -32), true);
         Play.Arm(s, crate);
         Play.Place(s.Player, new Vector3(0, 0, 30), false);
+        UnityEngine.Rendering.GraphicsSettings.currentRenderPipeline = null; // sprite path: tints reach the mesh
         Play.Burst(crate);
         var mouth = new ExitLink(s.Inside, s.Outside).Mouth;
         Assert.True(Vector3.Distance(mouth, Named<AudioSource>("Volatile Scrap | Blast sound").transform.position) < .01f);
-        Assert.NotNull(Named<MeshFilter>("Volatile Scrap | Doorway plume"));
         Assert.False(s.Player.isPlayerDead);
+        // Fire puffs (warm, cells 8 to 11) climb above the grey smoke pushed low out of the exit.
+        Engine.Run(.3f);
+        var plume = Named<MeshFilter>("Volatile Scrap | Doorway plume").sharedMesh;
+        var puffs = Enumerable.Range(0, plume.vertices.Length / 4).Select(q => q * 4).Where(v => Mathf.Abs(plume.uv[v].y - .2526f) < .001f)
+            .Select(v => (warm: plume.colors[v].r - plume.colors[v].b > .2f, y: plume.vertices[v].y + plume.vertices[v + 2].y)).ToArray();
+        Assert.True(puffs.Where(p => p.warm).Average(p => p.y) > puffs.Where(p => !p.warm).Average(p => p.y));
+        // With no exit list the blast inside is still heard outside, muffled at the floor.
+        BlastSound.Play(2, crate.transform.position, true, null);
+        Assert.Equal(.145f, Object.FindObjectsOfType<AudioSource>().Last(a => a.name == "Volatile Scrap | Blast sound").volume);
     }
 
     [Fact]
