@@ -40,6 +40,7 @@ public class BlastTests
         Play.Burst(crate);
         var mouth = new ExitLink(s.Inside, s.Outside).Mouth;
         Assert.True(Vector3.Distance(mouth, Named<AudioSource>("Volatile Scrap | Blast sound").transform.position) < .01f);
+        Assert.NotNull(Named<MeshFilter>("Volatile Scrap | Doorway plume"));
         Assert.False(s.Player.isPlayerDead);
         // Fire puffs (warm, cells 8 to 11) climb above the grey smoke pushed low out of the exit.
         Engine.Run(.3f);
