@@ -28,8 +28,8 @@ namespace VolatileScrap
         private const int Chip = 14;
         private const int Jet = 15;
         /// <summary>
-        /// Sector count used by SampleFloor for the large kind; smaller kinds use 12 sectors (the
-        /// Halo value).
+        /// Sector and ring counts used by SampleFloor for the large kind; smaller kinds use 12
+        /// sectors and 3 rings.
         /// </summary>
         private const int Sectors = 32, Rings = 6;
         // Level-scaled durations: the large explosion lasts longest,
@@ -215,7 +215,7 @@ namespace VolatileScrap
             // Light intensity is the sum of a fast and a slow exponential decay. For the large
             // kind it starts at 5200 × 1.22 = 6344 and falls to about 5200 × (0.050 + 0.048) ≈ 509
             // at age 1.
-            glow.intensity = (big ? 5200f : 90f + kind * 190f) * (Mathf.Exp(-a * (big ? 3f : Streak)) + 0.22f * Mathf.Exp(-a * (big ? 1.52f : 5f)));
+            glow.intensity = (big ? 5200f : 90f + kind * 190f) * (Mathf.Exp(-a * (big ? 3f : 13f)) + 0.22f * Mathf.Exp(-a * (big ? 1.52f : 5f)));
             // The colour slides from pale yellow to deep orange, about 63% of the way after 1/16 s
             // for small kinds or 1/4 s for the large one.
             glow.color = Color.Lerp(new Color(1f, 0.95f, 0.73f), new Color(1f, 0.29f, 0.048f), Open(a * (big ? 4 : 16)));
@@ -353,7 +353,7 @@ namespace VolatileScrap
         {
             // The large kind uses 32 sectors × 7 samples at 15-unit spacing; smaller kinds use 12
             // × 4 at 0.72 of the scale.
-            directions = big ? Sectors : Halo; steps = big ? 6 : 3; spacing = big ? 15f : scale * 0.72f; elevations = new float[directions * (steps + 1)];
+            directions = big ? Sectors : 12; steps = big ? Rings : 3; spacing = big ? 15f : scale * 0.72f; elevations = new float[directions * (steps + 1)];
             StartOfRound round = StartOfRound.Instance;
             for (int sector = 0; sector < directions; sector++)
             {
@@ -589,7 +589,7 @@ namespace VolatileScrap
             if (glow.enabled)
             {
                 // Light decays at a rate of 15 − 2 × kind per second, so larger doors glow longer.
-                glow.intensity = intensity * (24 + 28 * kind) * Mathf.Exp(-age * (Jet - 2 * kind));
+                glow.intensity = intensity * (24 + 28 * kind) * Mathf.Exp(-age * (15 - 2 * kind));
                 if (glow.intensity < 0.1f) glow.enabled = false;
             }
             for (int i = 0; i < puffs; i++)
