@@ -273,7 +273,7 @@ namespace VolatileScrap
             for (int i = 0; i < n; i++)
             {
                 Seed s = seeds[i];
-                bool piling = big && !(i < 66);
+                bool piling = big && i >= 66;
                 // The first four puffs start at once. The rest start after up to 0.145 s for small
                 // kinds, 0.38 s for the column and 0.47 s for the stem.
                 float delay = i < 4 ? 0f : s.c * (big ? piling ? 0.47f : 0.38f : 0.145f);
@@ -284,7 +284,7 @@ namespace VolatileScrap
                 // Each puff fades over its own window of normalised life between 0.31 and 1, so
                 // the plume thins gradually instead of vanishing at once.
                 float fade = Fade(p, 0.31f + 0.22f * s.d, 0.72f + 0.28f * s.b); if (fade <= 0f) continue;
-                float radial, lift, w, h, spin, shade, opacity, axisX, axisY;
+                float radial, lift, w, h, heat, shade, opacity, spin;
                 if (!big)
                 {
                 float curl = Open(local * 1.32f), late = Ease((p - 0.12f) / 0.77f);
@@ -292,12 +292,11 @@ namespace VolatileScrap
                 lift = (0.05f + 0.65f * (1f - s.a) + s.d * 0.29f) * u + (0.21f + s.b * 0.61f) * curl + p * (0.14f + 1.12f * s.c);
                 // Small puffs also get a second, earlier fade multiplied into fade.
                 w = (0.46f + 0.69f * s.b) * u + 0.33f * curl + 0.23f * p; fade *= Fade(p, 0.17f + s.d * 0.24f, 0.6f + 0.4f * s.a);
-                // The value named spin is passed to Billow as heat. It starts near 1 and falls
-                // with local time, faster for smaller kinds, so puffs turn from flame through ash
-                // to smoke.
-                h = w * (0.87f + 0.36f * s.c); spin = 1.03f + s.turn * 0.23f - local / (0.38f + kind * 0.125f + s.d * 0.28f) - s.a * 0.23f;
-                axisX = s.turn * (0.67f + curl * 1.38f + local * 0.31f) + Mathf.Sin(2.9f * local + s.c * 6f) * 0.13f;
-                axisY = 0.34f + 0.53f * s.c + 0.24f * p; opacity = 0.13f + 0.59f * s.a;
+                // heat starts near 1 and falls with local time, faster for smaller kinds, so puffs
+                // turn from flame through ash to smoke.
+                h = w * (0.87f + 0.36f * s.c); heat = 1.03f + s.turn * 0.23f - local / (0.38f + kind * 0.125f + s.d * 0.28f) - s.a * 0.23f;
+                spin = s.turn * (0.67f + curl * 1.38f + local * 0.31f) + Mathf.Sin(2.9f * local + s.c * 6f) * 0.13f;
+                shade = 0.34f + 0.53f * s.c + 0.24f * p; opacity = 0.13f + 0.59f * s.a;
                 }
                 else if (!piling)
                 {
@@ -314,33 +313,32 @@ namespace VolatileScrap
                 w = (0.67f + 0.52f * s.a) * u + 0.25f * @out + 0.28f * p;
                 // The heat value falls slowly here (divisor of at least 2.35), so the large column
                 // stays hot for seconds.
-                h = w * (0.65f + 0.31f * s.d); spin = 1.04f + 0.42f * s.turn - local / (2.35f + 1.3f * s.a) - skirt * 0.18f;
-                axisX = 0.61f * s.turn + (0.52f + local * 0.26f) * s.turn + 0.41f * Mathf.Sin(turn);
-                axisY = 0.31f + 0.65f * s.a + 0.27f * p; opacity = skirt;
+                h = w * (0.65f + 0.31f * s.d); heat = 1.04f + 0.42f * s.turn - local / (2.35f + 1.3f * s.a) - skirt * 0.18f;
+                spin = 0.61f * s.turn + (0.52f + local * 0.26f) * s.turn + 0.41f * Mathf.Sin(turn);
+                shade = 0.31f + 0.65f * s.a + 0.27f * p; opacity = skirt;
                 }
                 else
                 {
-                // surge spaces the 56 stem puffs from 0 to 55/56 by index, so each stacks at its
+                // level spaces the 56 stem puffs from 0 to 55/56 by index, so each stacks at its
                 // own fraction of the column height.
-                float surge = (i - 66) / 56f, buoyancy = Open(local * 0.91f), wobble = Mathf.Sin(2f * local + 19f * surge) * 0.065f;
-                lift = (1.83f * buoyancy + 0.69f * p) * surge + 0.06f * u;
-                // Through |2 × surge − 1|, stem puffs stay narrow in the middle of the stack and
+                float level = (i - 66) / 56f, buoyancy = Open(local * 0.91f), wobble = Mathf.Sin(2f * local + 19f * level) * 0.065f;
+                lift = (1.83f * buoyancy + 0.69f * p) * level + 0.06f * u;
+                // Through |2 × level − 1|, stem puffs stay narrow in the middle of the stack and
                 // are wider at its bottom and top.
-                radial = (0.09f + 0.18f * Mathf.Abs(2f * surge - 1f) + wobble) * u;
-                w = (0.34f + s.b * 0.33f + 0.37f * Mathf.Abs(2f * surge - 1f)) * u + 0.27f * p;
-                h = w * (1.23f + 0.33f * s.d); spin = 0.85f + 0.28f * s.turn - local / (1.19f + 1.24f * surge);
-                axisX = s.turn * (0.47f + local * 0.21f) + 0.28f * Mathf.Sin(surge * 6.28f + local * 1.7f);
-                axisY = 0.29f + 0.52f * s.c; opacity = 0.12f + 0.1f * s.b;
+                radial = (0.09f + 0.18f * Mathf.Abs(2f * level - 1f) + wobble) * u;
+                w = (0.34f + s.b * 0.33f + 0.37f * Mathf.Abs(2f * level - 1f)) * u + 0.27f * p;
+                h = w * (1.23f + 0.33f * s.d); heat = 0.85f + 0.28f * s.turn - local / (1.19f + 1.24f * level);
+                spin = s.turn * (0.47f + local * 0.21f) + 0.28f * Mathf.Sin(level * 6.28f + local * 1.7f);
+                shade = 0.29f + 0.52f * s.c; opacity = 0.12f + 0.1f * s.b;
                 }
                 // Wind drift grows with the square of normalised life and with height, so high
                 // puffs shear further late in the effect.
                 Vector3 centre = s.dir * radial + up * lift + wind * (p * p * (big ? 0.73f : 1.06f) * (lift * 0.38f + 0.12f));
                 // The sort key mixes the puff's direction, weighted by the branch's opacity value,
                 // with its height, rather than using the centre itself.
-                Vector3 axis = s.dir * opacity + up * lift;
-                // Billow receives axisX as the card angle, spin as heat and axisY as the smoke
-                // shade; all lengths are scaled to world units here.
-                Billow(s, centre * scale, w * scale, h * scale, axisX, spin, fade * (0.84f + 0.15f * s.c), axisY, axis * scale);
+                Vector3 key = s.dir * opacity + up * lift;
+                // All lengths are scaled to world units here.
+                Billow(s, centre * scale, w * scale, h * scale, spin, heat, fade * (0.84f + 0.15f * s.c), shade, key * scale);
             }
         }
         /// <summary>
@@ -361,10 +359,10 @@ namespace VolatileScrap
                 float e = ground; int row = sector * (steps + 1); elevations[row] = e;
                 for (int step = 1; step <= steps; step++)
                 {
-                    Vector3 from = transform.position + dir * (step * spacing) + up * (float)(big ? 9 : 1); RaycastHit hit;
+                    Vector3 from = transform.position + dir * (step * spacing) + up * (big ? 9 : 1); RaycastHit hit;
                     // Raycasts ignore triggers and run only when the round instance exists;
                     // heights are stored relative to the blast origin.
-                    if (round && Physics.Raycast(from, Vector3.down, out hit, (float)(big ? 35 : 21), round.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore)) e = Mathf.Clamp(hit.point.y - transform.position.y, e - (big ? 17f : scale * 0.27f), e + (big ? 8f : 0.63f));
+                    if (round && Physics.Raycast(from, Vector3.down, out hit, big ? 35 : 21, round.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore)) e = Mathf.Clamp(hit.point.y - transform.position.y, e - (big ? 17f : scale * 0.27f), e + (big ? 8f : 0.63f));
                     elevations[row + step] = e;
                 }
             }
@@ -401,25 +399,25 @@ namespace VolatileScrap
                 // draped lifts the puff off the floor as it grows and as the effect ages.
                 float draped = (0.03f + s.b * 0.061f) * scale * Open(5f * edge) + p * (0.12f + 0.31f * s.c) * scale;
                 Vector3 d = s.dir * distance + up * (Height(s.dir, distance) + draped);
-                float wIdth = scale * (0.28f + 0.33f * s.c + p * 0.7f) * Open(5f * edge), spin = s.turn * (0.35f + Open(edge) * 1.2f + 0.51f * edge);
+                float width = scale * (0.28f + 0.33f * s.c + p * 0.7f) * Open(5f * edge), spin = s.turn * (0.35f + Open(edge) * 1.2f + 0.51f * edge);
                 // blast adds a hot tint that fades with edge time; brightness is higher for the
                 // fast front.
                 float blast = Mathf.Exp(-edge * 2.4f), brightness = (0.64f + 0.57f * s.a) * (fast ? 1.64f : 0.94f);
                 Color front = new Color(brightness + blast * 2.2f, brightness * 0.8f + blast * 0.57f, brightness * 0.66f + blast * 0.09f);
                 // Smoke tiles 8 to 11; smaller kinds draw the front at 69% of the opacity.
-                Add(d, 8 + s.tile, wIdth * 1.38f, wIdth * (0.63f + 0.41f * s.a), spin, front, fade * (fast ? 0.78f : 0.66f) * (big ? 1f : 0.69f));
+                Add(d, 8 + s.tile, width * 1.38f, width * (0.63f + 0.41f * s.a), spin, front, fade * (fast ? 0.78f : 0.66f) * (big ? 1f : 0.69f));
                 // While the fast front is young, a Jet card trails each puff along its outward
                 // direction, set back by 0.37 of its width so it streaks behind the dust.
                 if (fast && edge < 1.85f)
                 {
                     Vector3 vent = s.dir + up * (0.016f + 0.081f * s.a);
-                    Add(d - vent * wIdth * 0.37f, Jet, wIdth * 0.43f, wIdth * 1.73f, 0f, front, fade * 0.42f * Fade(edge, 0.53f, 1.85f), vent);
+                    Add(d - vent * width * 0.37f, Jet, width * 0.43f, width * 1.73f, 0f, front, fade * 0.42f * Fade(edge, 0.53f, 1.85f), vent);
                     if (big)
                     {
                         // The large kind adds a second, thinner streak whose length is capped at
                         // 0.89 of the distance travelled.
-                        float stub = Mathf.Min(distance * 0.89f, wIdth * (1.4f + s.b * 1.95f)); Vector3 origin = d + vent * (s.c * wIdth * 0.54f) + up * (s.b * wIdth * 0.18f);
-                        Add(origin - vent * stub * 0.41f, Jet, wIdth * (0.18f + 0.24f * s.d), stub, 0f, front, fade * 0.77f * Fade(edge, 0.63f, 1.85f), vent);
+                        float stub = Mathf.Min(distance * 0.89f, width * (1.4f + s.b * 1.95f)); Vector3 origin = d + vent * (s.c * width * 0.54f) + up * (s.b * width * 0.18f);
+                        Add(origin - vent * stub * 0.41f, Jet, width * (0.18f + 0.24f * s.d), stub, 0f, front, fade * 0.77f * Fade(edge, 0.63f, 1.85f), vent);
                     }
                 }
             }
@@ -446,8 +444,8 @@ namespace VolatileScrap
                 // with k, use successive sprite tiles.
                 for (int k = 0; k < 3; k++)
                 {
-                    Vector3 q = delta * (0.64f + 0.17f * k) + wind * (0.14f * local * speed); float surge = stretch * (1.22f - k * 0.25f + 0.72f * local);
-                    Add(q, 8 + (s.tile + k) % 4, surge, surge * 1.22f, s.turn * 2f * local, new Color(0.46f, 0.38f, 0.31f), 0.77f * opacity);
+                    Vector3 q = delta * (0.64f + 0.17f * k) + wind * (0.14f * local * speed); float size = stretch * (1.22f - k * 0.25f + 0.72f * local);
+                    Add(q, 8 + (s.tile + k) % 4, size, size * 1.22f, s.turn * 2f * local, new Color(0.46f, 0.38f, 0.31f), 0.77f * opacity);
                 }
             }
             int chips = big ? 414 : 115 + 48 * kind;
@@ -464,18 +462,18 @@ namespace VolatileScrap
                 // Height is the floor under the fragment plus a hop of 4 × bounce × phase × (1 −
                 // phase), which peaks at bounce at phase 0.5 and returns to the floor at phase 1.
                 float bounce = (0.07f + 0.41f * s.c) * (venting ? 0.8f : 3.53f) * scale, floorY = Height(s.dir, travel) + 4f * bounce * phase * (1f - phase);
-                Vector3 d = s.dir * travel + up * floorY; float sparkWidth0 = (0.009f + 0.025f * s.b) * (big ? (venting && !sparkish ? 1.54f : 0.8f) : 1f) * scale, opacity = Fade(phase, 0.52f, 1f);
+                Vector3 d = s.dir * travel + up * floorY; float width = (0.009f + 0.025f * s.b) * (big ? (venting && !sparkish ? 1.54f : 0.8f) : 1f) * scale, opacity = Fade(phase, 0.52f, 1f);
                 if (sparkish)
                 {
                     // travelStep follows the rate of change of the path, so the streak points
                     // along the motion and lengthens while the fragment is fast. Its colour cools
                     // to amber by phase 0.73.
                     Vector3 travelStep = s.dir * (length * 2.4f * Mathf.Pow(1f - phase, 1.4f)) + up * (4f * bounce * (1f - 2f * phase)); Color core = Color.Lerp(new Color(3f, 1.23f, 0.31f), amber, Mathf.Clamp01(phase * 1.37f));
-                    Add(d, Streak, sparkWidth0 * 1.32f, sparkWidth0 * 1.9f + travelStep.magnitude * (big ? 0.017f : 0.036f), 0f, core, opacity, travelStep);
+                    Add(d, Streak, width * 1.32f, width * 1.9f + travelStep.magnitude * (big ? 0.017f : 0.036f), 0f, core, opacity, travelStep);
                     // Sparks whose index is a multiple of four also get a soft amber halo.
-                    if (i % 4 == 0) Add(d, Halo, sparkWidth0 * 6f, sparkWidth0 * 6f, 0f, amber, 0.33f * opacity);
+                    if (i % 4 == 0) Add(d, Halo, width * 6f, width * 6f, 0f, amber, 0.33f * opacity);
                 }
-                else { float sparkWidth = sparkWidth0 * (1f + 2.75f * s.d); Add(d, Chip, sparkWidth0 * (1.46f + 0.78f * Mathf.Sin(16f * local)), sparkWidth, s.turn * 19f * local, new Color(0.094f, 0.067f, 0.048f), opacity); }
+                else { float height = width * (1f + 2.75f * s.d); Add(d, Chip, width * (1.46f + 0.78f * Mathf.Sin(16f * local)), height, s.turn * 19f * local, new Color(0.094f, 0.067f, 0.048f), opacity); }
             }
         }
         /// <summary>
@@ -612,10 +610,10 @@ namespace VolatileScrap
                 float width = Mathf.Min(centreline * 1.26f, 0.31f + scale * ((0.56f + 0.53f * s.a) * radiate + p * 0.94f));
                 float height = width * (fire ? 1.05f : 0.63f);
                 // The Max keeps each puff from sinking far below −1.14 relative to the origin.
-                Vector3 c2 = exitForward * centreline + exitRight * sideways + up * Mathf.Max(rise, -1.14f + height * 0.4f);
+                Vector3 centre = exitForward * centreline + exitRight * sideways + up * Mathf.Max(rise, -1.14f + height * 0.4f);
                 float spin = s.turn * (1.5f + 1.6f * p) + 0.25f * Mathf.Sin(p * 8f + s.d * 6f);
                 Color tint = fire ? new Color(1.18f, 0.95f, 0.72f) : new Color(0.71f, 0.7f, 0.69f);
-                Add(c2, 8 + s.tile, width, height, spin, tint * (0.7f + 0.48f * s.c), intensity * fade * (fire ? 0.53f : 0.74f));
+                Add(centre, 8 + s.tile, width, height, spin, tint * (0.7f + 0.48f * s.c), intensity * fade * (fire ? 0.53f : 0.74f));
             }
             plumeCount = count;
             Add(exitForward * 0.68f, Halo, 0.76f, 1.05f, 0f, new Color(2.6f, 1.2f, 0.37f), intensity * 0.82f * Fade(age, 0f, 0.10f + kind * 0.045f));
@@ -675,7 +673,7 @@ namespace VolatileScrap
             private Material surface;
             private RenderTexture atlas;
             private Mesh paint;
-            private UnityEngine.Rendering.CommandBuffer draw;
+            private CommandBuffer draw;
 
             private FogAtlas(Bloom fx, MeshRenderer target)
             {
@@ -695,10 +693,10 @@ namespace VolatileScrap
                 if (unavailable || !(GraphicsSettings.currentRenderPipeline is UnityEngine.Rendering.HighDefinition.HDRenderPipelineAsset)
                     || !SystemInfo.SupportsRenderTextureFormat(RenderTextureFormat.ARGBHalf) || !Art.Plumes
                     || Art.Plumes.shader.name != "Sprites/Default") return null;
-                Shader lit = Shader.Find("HDRP/Unlit");
-                if (!lit || !lit.isSupported) return null;
+                Shader unlit = Shader.Find("HDRP/Unlit");
+                if (!unlit || !unlit.isSupported) return null;
                 FogAtlas self = new FogAtlas(fx, target);
-                try { self.Init(lit); return self; }
+                try { self.Init(unlit); return self; }
                 catch (Exception error) { self.Fallback(error); self.Dispose(); return null; }
             }
 
@@ -714,7 +712,7 @@ namespace VolatileScrap
                 surface.SetFloat("_SurfaceType", 1f); surface.SetFloat("_BlendMode", 4f);
                 surface.SetFloat("_EnableFogOnTransparent", 1f); surface.SetFloat("_TransparentZWrite", 0f);
                 surface.SetFloat("_ZTestTransparent", (float) CompareFunction.LessEqual);
-                surface.SetFloat("_TransparentCullMode", (float) UnityEngine.Rendering.CullMode.Off);
+                surface.SetFloat("_TransparentCullMode", (float) CullMode.Off);
                 surface.renderQueue = (int) RenderQueue.Transparent;
                 // Validate the transparent fog variants HDRP will actually run.
                 if (!UnityEngine.Rendering.HighDefinition.HDMaterial.ValidateMaterial(surface)
@@ -723,7 +721,7 @@ namespace VolatileScrap
                     throw new InvalidOperationException("HDRP transparent fog variant unavailable.");
                 paint = new Mesh { name = "Volatile | Sprite colour pass" }; paint.MarkDynamic();
                 // The renderer's material is swapped only after validation has passed.
-                draw = new UnityEngine.Rendering.CommandBuffer { name = "Volatile | Tint plume atlas" }; renderer.sharedMaterial = surface;
+                draw = new CommandBuffer { name = "Volatile | Tint plume atlas" }; renderer.sharedMaterial = surface;
             }
 
             private void Fallback(Exception e)
@@ -758,18 +756,18 @@ namespace VolatileScrap
                 for (int band = 0; band < 3; band++)
                 {
                     int top = band == 0 ? large : band == 1 ? medium : 16;
-                    int describedX = 0;
+                    int x = 0;
                     for (int i = 0; i < fx.count; i++)
                     {
                         int cell = fx.cards[i].cell, category = i < fx.plumeCount ? 0 : cell == Chip || cell == Streak ? 2 : 1;
                         if (category != band) continue;
-                        if (describedX + top > size) { describedX = 0; row += top; }
+                        if (x + top > size) { x = 0; row += top; }
                         if (row + top > size) return false;
-                        squares[i] = new Vector3(describedX, row, top) / size; describedX += top;
+                        squares[i] = new Vector3(x, row, top) / size; x += top;
                     }
                     // A shelf is advanced only after a band that placed something, so empty bands
                     // take no space.
-                    if (describedX > 0) row += top;
+                    if (x > 0) row += top;
                 }
                 return true;
             }
