@@ -28,9 +28,8 @@ internal struct Flight {
         // position.
         if (Physics.SphereCast(eye, radius, offset.normalized, out var hit, offset.magnitude, Mask, QueryTriggerInteraction.Ignore))
             offset = offset.normalized * Mathf.Max(0f, hit.distance - .01f);
-        Vector3 startV=(look + Vector3.up * .38f).normalized;
         return new Flight {
-            Point = eye + offset, Velocity = startV * (k == 0 ? 12.4f : 9.45f), Clock = time,
+            Point = eye + offset, Velocity = (look + Vector3.up * .38f).normalized * (k == 0 ? 12.4f : 9.45f), Clock = time,
             Rotation=Quaternion.LookRotation(Vector3.Cross(side,Vector3.up),Vector3.up)
         };
     }
@@ -79,7 +78,7 @@ internal struct Flight {
             Vector3 axis = flat.sqrMagnitude>.001f ? Vector3.Cross(Vector3.up, flat).normalized : Vector3.right;
             // The rolling rate is speed over radius, turned into degrees; kind 0 at 1.16 turns
             // about 573 degrees per second.
-            float degrees = Contacts == 0 ? (k == 0 ? 520 : 335) : flat.magnitude / radius * 57.2957795f;
+            float degrees = Contacts == 0 ? (k == 0 ? 520 : 335) : flat.magnitude / radius * Mathf.Rad2Deg;
             Rotation = Quaternion.AngleAxis(degrees * dt, axis) * Rotation;
         }
     }

@@ -221,8 +221,8 @@ public sealed class Salvage : MonoBehaviour
         // Fixed 1/60 s steps keep the simulation the same on every machine whatever the frame
         // rate. Once the deadline is reached, the leftover fraction is stepped so that Clock lands
         // exactly on it.
-        while (!Path.Stopped && Path.Clock + .01666666753590107 <= target)
-            Path.Advance(Kind, 1f / 60f);
+        while (!Path.Stopped && Path.Clock + Flight.Step <= target)
+            Path.Advance(Kind, Flight.Step);
         if (!Path.Stopped && target >= Deadline && Path.Clock < target)
             Path.Advance(Kind, (float)(target - Path.Clock));
         // The server sends a correction every .15 s of flight time, then one last one when the

@@ -95,7 +95,7 @@ namespace VolatileScrap {
 				bool contact = flight.Contacts != 0;
 				// The last step is shortened to land on the time limit; with 0.5 seconds and the
 				// clock at 0.49, it advances 0.01.
-				flight.Advance(k, Mathf.Min(1F / 60F, (float)(seconds - flight.Clock)));
+				flight.Advance(k, Mathf.Min(Flight.Step, (float)(seconds - flight.Clock)));
 				var b = flight.Point;
 				var across = Vector3.Cross(b - a, eye - a);
 				// Skips segments within about 0.62 of the eye and those along the view ray, where
