@@ -67,8 +67,8 @@ internal static class Wire
     private static bool Find(ulong id, out Salvage s)
     {
         s = null;
-        return net.SpawnManager.SpawnedObjects.TryGetValue(id, out var all) && all &&
-               all.TryGetComponent(out s);
+        return net.SpawnManager.SpawnedObjects.TryGetValue(id, out var obj) && obj &&
+               obj.TryGetComponent(out s);
     }
 
     /// Initiate a change against the host's authoritative copy.
@@ -103,8 +103,8 @@ internal static class Wire
         // 13 bytes: 8 for the enemy id, 1 for the Health code and 4 for the value, the length
         // clients check first.
         using var writer = new FastBufferWriter(13, Allocator.Temp);
-        var id = enemy.NetworkObjectId; int remaining = hp;
-        writer.WriteValueSafe(in id); writer.WriteByteSafe(Health); writer.WriteValueSafe(in remaining);
+        var id = enemy.NetworkObjectId;
+        writer.WriteValueSafe(in id); writer.WriteByteSafe(Health); writer.WriteValueSafe(in hp);
         foreach (var peer in net.ConnectedClientsIds)
             if (peer != net.LocalClientId) bus.SendNamedMessage(Channel, peer, writer);
     }
@@ -115,10 +115,10 @@ internal static class Wire
         // ignored unless its code is Health, the value positive and the enemy alive here.
         if (!net.IsServer && sender == NetworkManager.ServerClientId && r.Length - r.Position == 13)
         {
-            r.ReadValueSafe(out ulong id); r.ReadByteSafe(out byte kind); r.ReadValueSafe(out int authoritative);
-            if (kind == Health && authoritative > 0 &&
-                net.SpawnManager.SpawnedObjects.TryGetValue(id, out var all) && all &&
-                all.TryGetComponent(out EnemyAI peer) && !peer.isEnemyDead) peer.enemyHP = authoritative;
+            r.ReadValueSafe(out ulong id); r.ReadByteSafe(out byte code); r.ReadValueSafe(out int authoritative);
+            if (code == Health && authoritative > 0 &&
+                net.SpawnManager.SpawnedObjects.TryGetValue(id, out var obj) && obj &&
+                obj.TryGetComponent(out EnemyAI enemy) && !enemy.isEnemyDead) enemy.enemyHP = authoritative;
             return;
         }
 
@@ -260,9 +260,9 @@ internal static class Wire
     {
         // 80 bytes leave room for the 76-byte flight message.
         using var writer = new FastBufferWriter(80, Allocator.Temp);
-        var id = s.Grab.NetworkObjectId; var fuse = s.Deadline; var at = pos; var where = (byte)(s.Inside ? 1 : 0);
+        var id = s.Grab.NetworkObjectId; var fuse = s.Deadline; var where = (byte)(s.Inside ? 1 : 0);
         writer.WriteValueSafe(in id); writer.WriteByteSafe(action); writer.WriteValueSafe(in fuse);
-        writer.WriteValueSafe(in who); writer.WriteValueSafe(in at); writer.WriteByteSafe(where);
+        writer.WriteValueSafe(in who); writer.WriteValueSafe(in pos); writer.WriteByteSafe(where);
         if (action == Toss || action == Motion)
         {
             var f = s.Path;
