@@ -79,7 +79,7 @@ internal static class Indoor {
     private static void Prefix() { rng = new System.Random(StartOfRound.Instance.randomMapSeed ^ 0x4BD142); }
     private static GameObject Choose(GameObject original) {
         // Null or non-scrap prefabs pass through unchanged and consume no roll.
-        if (!original || !original.TryGetComponent(out GrabbableObject gObject) || !gObject.itemProperties.isScrap) return original;
+        if (!original || !original.TryGetComponent(out GrabbableObject grab) || !grab.itemProperties.isScrap) return original;
         // Of the 1200 possible rolls, 25 pick a kind, about 2%.
         int k = Rules.Pick(rng.Next(1200), false);
         return k < 0 ? original : Catalog.Items[k].spawnPrefab;

@@ -72,12 +72,12 @@ internal static class Art
         Enamel.SetTexture("_EmissiveColorMap", enamel);
         Ember = Tint(new Color(1, 0.18f, 0.035f), 5f);
         Flame = Tint(new Color(1, 0.68f, 0.17f), 11f);
-        var fan = Image("plumes.png");
-        fan.wrapMode = TextureWrapMode.Clamp; fan.filterMode = FilterMode.Trilinear;
+        var sheet = Image("plumes.png");
+        sheet.wrapMode = TextureWrapMode.Clamp; sheet.filterMode = FilterMode.Trilinear;
         Plumes = new Material(Shader.Find("Sprites/Default") ?? Shader.Find("UI/Default"))
         {
             name = "Volatile | Turbulence",
-            mainTexture = fan,
+            mainTexture = sheet,
             hideFlags = HideFlags.HideAndDontSave
         };
 
@@ -133,12 +133,12 @@ internal static class Art
 
     internal static Transform Child(Transform root, string name, Vector3 pos)
     {
-        var childParent = new GameObject(name);
+        var child = new GameObject(name);
         // Passing false keeps the child's local transform rather than its world transform, so
         // localPosition is relative to root.
-        childParent.transform.SetParent(root, false);
-        childParent.transform.localPosition = pos;
-        return childParent.transform;
+        child.transform.SetParent(root, false);
+        child.transform.localPosition = pos;
+        return child.transform;
     }
     internal static MeshRenderer Visible(Transform t, Mesh mesh, Material mat)
     {

@@ -87,7 +87,7 @@ namespace VolatileScrap {
 			var flight = Flight.Launch(k, eye, cam.forward, 0);
 			if (!obj.activeSelf) obj.SetActive(true);
 			used = 0;
-			var to_local = obj.transform.worldToLocalMatrix;
+			var toLocal = obj.transform.worldToLocalMatrix;
 			float length = 0;
 
 			for (int n = 0; n < 300 && !flight.Stopped && flight.Clock < seconds; n++) {
@@ -127,7 +127,7 @@ namespace VolatileScrap {
 					  radial * ring * .139F);
 			}
 
-			for (int n = 0; n < 4 * used; n++) points[n] = to_local.MultiplyPoint3x4(points[n]);
+			for (int n = 0; n < 4 * used; n++) points[n] = toLocal.MultiplyPoint3x4(points[n]);
 			mesh.Clear(false);
 			mesh.SetVertices(points, 0, 4 * used);
 			mesh.SetTriangles(indices, 0, 6 * used, 0, calculateBounds: true);
